@@ -1,0 +1,26 @@
+/*
+ * Each time the host displays the plugin, it creates and starts a new Norvilia.StartPlugin with the
+ * host's parameters.
+ */
+using ToolCore;
+using HtmlAgilityPack;
+
+namespace PullMainPic {
+    class SimplePlugin : IPlugin {
+        public void Close() {
+        }
+
+        public void Display(PluginParam param) {
+          
+            var tk = new Norvilia.StartPlugin(param);
+            tk.Start();
+
+        }
+
+        public string[] GetDependencies() {
+            return null;
+        }
+
+
+    }
+}

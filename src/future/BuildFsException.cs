@@ -1,0 +1,7 @@
+using System;
+namespace CommonTask.future {
+    public class BuildFsException : Exception {
+        public BuildFsException(string msg) : base(msg) {
+        }
+    }
+}
