@@ -7,11 +7,13 @@ using HtmlAgilityPack;
 
 namespace PullMainPic {
     class SimplePlugin : IPlugin {
+        public static PluginParam pluginParam;
+
         public void Close() {
         }
 
         public void Display(PluginParam param) {
-          
+            pluginParam = param;
             var tk = new Norvilia.StartPlugin(param);
             tk.Start();
 

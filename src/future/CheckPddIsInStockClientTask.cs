@@ -1,5 +1,3 @@
-using CommonTask.Taobao;
-using CommonTask.Util.Captcha;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -17,7 +15,7 @@ namespace CommonTask.future
         }
 
 
-        public IDictionary<string, string> Excute(AlibabaIsInstock model)
+        public IDictionary<string, string> Execute(AlibabaIsInstock model)
         {
             // Only the offer id from the job goes into the mobile offer page address.
             string fetchUrl = $"https://m.1688.com/offer/{model.goodId}.html";

@@ -384,7 +384,7 @@ namespace CommonTask.future
             }
         }
 
-        public IDictionary<string, string> Excute(PpathData model)
+        public IDictionary<string, string> Execute(PpathData model)
         {
             var ppathUrl = string.Empty;
             try
@@ -427,25 +427,6 @@ namespace CommonTask.future
                 {"ppathUrl", ""},
                 {"word", model.word}
             };
-        }
-    }
-
-    /// <summary>
-    /// numIid is a field that is filled in by GetQrCodeUrl; url and word come from the server.
-    /// </summary>
-    internal struct PpathData
-    {
-        public string numIid;
-
-        public string url { get; set; }
-
-        public string word { get; set; }
-    }
-
-    public class BuildFsException : Exception
-    {
-        public BuildFsException(string msg) : base(msg)
-        {
         }
     }
 }

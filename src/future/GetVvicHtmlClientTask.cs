@@ -2,6 +2,7 @@ using CommonTask.future.punish;
 using CommonTask.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PullMainPic;
 using System;
 using System.Collections.Generic;
 using System.Threading;

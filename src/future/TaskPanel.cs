@@ -132,6 +132,19 @@ namespace CommonTask.future
             this.keyword = keyword;
         }
     }
+    public class AlibabaIsInstock : TaskMeta
+    {
+        /// <summary>
+        /// type defaults to 0, success to true and msg to empty, so a new instance reads as a
+        /// successful check until it is changed.
+        /// </summary>
+        public int type { get; set; } = 0;
+        public string goodId { get; set; }
+        public int rank { get; set; }
+        public bool success { get; set; } = true; //是否抓取成功
+        public string msg { get; set; } = "";
+    }
+
     public class ItemIsInstock : TaskMeta
     {
         public int type { get; set; }

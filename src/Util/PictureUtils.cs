@@ -1,0 +1,30 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+
+namespace CommonTask.Util
+{
+    public static class PictureUtils
+    {
+        /// <summary>
+        /// A new bitmap with the pixels of the image.
+        /// </summary>
+        public static Image copyImage(Image image)
+        {
+            return new Bitmap(image);
+        }
+
+        /// <summary>
+        /// The image as JPEG, base64-encoded.
+        /// </summary>
+        public static string Image2Base64(Image image)
+        {
+            using (var stream = new MemoryStream())
+            {
+                image.Save(stream, ImageFormat.Jpeg);
+                return Convert.ToBase64String(stream.ToArray());
+            }
+        }
+    }
+}
