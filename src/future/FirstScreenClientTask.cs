@@ -126,6 +126,10 @@ namespace CommonTask.future
             {
                 throw e;
             }
+            catch (H5apiFrequentException)
+            {
+                throw;
+            }
             catch (Exception)
             {
             }

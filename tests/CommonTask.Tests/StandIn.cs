@@ -65,14 +65,25 @@ namespace CommonTask.Tests
             File.WriteAllText(file, content);
         }
 
+        public void Put(string path, byte[] content)
+        {
+            Put(path, "");
+            File.WriteAllBytes(Path.Combine(Folder, path), content);
+        }
+
         /// <summary>Empties the folder, the server's log and the held punish types between tests.</summary>
         public void Clear()
         {
-            ((System.Collections.IDictionary)typeof(CommonTask.future.punish.PunishController)
-                .GetField("heldUntil", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            ClearPunishments();
             foreach (var dir in Directory.GetDirectories(Folder)) Directory.Delete(dir, true);
             foreach (var file in Directory.GetFiles(Folder)) File.Delete(file);
             lock (log) log.Clear();
+        }
+
+        public static void ClearPunishments()
+        {
+            ((System.Collections.IDictionary)typeof(CommonTask.future.punish.PunishController)
+                .GetField("heldUntil", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         }
 
         /// <summary>The form of each POST so far to a URL starting with the prefix.</summary>
