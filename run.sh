@@ -4,7 +4,7 @@
 #   ./run.sh start <folder> <root> [port]  stand-in server on <folder>, example host on task-server <root>
 set -e
 cd "$(dirname "$0")"
-dotnet build CommonTask.sln -c Release -v q -nologo
+dotnet build CommonTask.sln -c Release -v q -nologo -clp:ErrorsOnly
 # The stand-in server's CA, trusted by Mono for this user.
 if [ ! -f .ca/ca.crt ]; then
   mkdir -p .ca

@@ -68,10 +68,7 @@ namespace CommonTask.Tests
 
         private string Monitor(string platform, string url)
         {
-            standIn.Put("203.0.113.28:9002/ItemMonitorApi/getItemMonitorTask",
-                "{\"isOk\":true,\"res\":{\"id\":\"7\",\"url\":\"" + url + "\",\"platform\":\"" + platform + "\"}}");
-            StandIn.RunOnce(new CheckItemInStockClientTask());
-            var posted = standIn.Posted("http://203.0.113.28:9002/ItemMonitorApi/finishItemMonitorTask").Last();
+            var posted = HttpJobsTest.Monitor(standIn, platform, url);
             return posted["originStatus"] ?? "success=" + posted["success"];
         }
 

@@ -112,6 +112,12 @@ namespace CommonTask.Tests
 
         private NameValueCollection Monitor(string platform, string url)
         {
+            return Monitor(standIn, platform, url);
+        }
+
+        /// <summary>One item-monitor cycle for the item; the form it posted.</summary>
+        public static NameValueCollection Monitor(StandIn standIn, string platform, string url)
+        {
             standIn.Put("203.0.113.28:9002/ItemMonitorApi/getItemMonitorTask",
                 "{\"isOk\":true,\"res\":{\"id\":\"7\",\"url\":\"" + url + "\",\"platform\":\"" + platform + "\"}}");
             StandIn.RunOnce(new CheckItemInStockClientTask());
