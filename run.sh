@@ -8,7 +8,7 @@ dotnet build CommonTask.sln -c Release -v q -nologo -clp:ErrorsOnly
 # The stand-in server's CA, trusted by Mono for this user.
 if [ ! -f .ca/ca.crt ]; then
   mkdir -p .ca
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CommonTask stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CommonTask stand-in CA $(date +%s%N)" \
     -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign \
     -keyout .ca/ca.key -out .ca/ca.crt 2>/dev/null
 fi
