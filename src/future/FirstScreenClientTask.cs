@@ -62,7 +62,7 @@ namespace CommonTask.future
                 var j = JObject.Parse(jsonRes);
                 var title = j["data"]?["item"]?["title"]?.ToString();
                 // A missing credit level or price aborts the whole link with BuildFsException,
-                // which Excute reports as an empty ppathUrl.
+                // which Execute reports as an empty ppathUrl.
                 var creditLevel = j?["data"]?["seller"]?["creditLevel"]?.ToString() ?? throw new BuildFsException("获取creditLevel失败");
                 // The API stack value is itself a JSON string, so it is parsed a second time; only
                 // the first stack entry is read.
