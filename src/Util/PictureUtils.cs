@@ -7,17 +7,11 @@ namespace CommonTask.Util
 {
     public static class PictureUtils
     {
-        /// <summary>
-        /// A new bitmap with the pixels of the image.
-        /// </summary>
         public static Image copyImage(Image image)
         {
             return new Bitmap(image);
         }
 
-        /// <summary>
-        /// The image as JPEG, base64-encoded.
-        /// </summary>
         public static string Image2Base64(Image image)
         {
             using (var stream = new MemoryStream())
