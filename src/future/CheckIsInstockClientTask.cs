@@ -66,7 +66,7 @@ namespace CommonTask.future
             else
             {
                 string errorIsNotNull = SingleWeb.Ins.WV.EvalScript(@"document.querySelector('.error-404') == null")?.ToString();
-                model.rank = "true".Equals(errorIsNotNull.ToLower()) ? 1 : 0;
+                model.rank = "true".Equals(errorIsNotNull?.ToLower()) ? 1 : 0;
             }
             return new Dictionary<string, string> { { "result", JsonConvert.SerializeObject(model) } };
         }
@@ -112,14 +112,15 @@ namespace CommonTask.future
                 string skuData = SingleWeb.Ins.WV.EvalScript(script)?.ToString();
                 if (!string.IsNullOrEmpty(skuData))
                 {
-                    // Offline text containing the delisted marker drops rank to 0. Otherwise the
-                    // sku JSON goes to CheckCanBook and its flag is ORed into rank 1, e.g. 1|4 = 5
-                    // when nothing can be booked and 1|2 = 3 when some sku cannot.
+                    // Offline text containing the delisted marker drops rank to 0, and other
+                    // offline text leaves rank 1. Sku JSON goes to CheckCanBook and its flag is ORed
+                    // into rank 1, e.g. 1|4 = 5 when nothing can be booked and 1|2 = 3 when some
+                    // sku cannot.
                     if (skuData.Contains("商品已下架"))
                     {
                         model.rank = 0;
                     }
-                    else
+                    else if (skuData.StartsWith("{"))
                     {
                         //可定数量为0
                         model.rank |= CheckCanBook(skuData);
@@ -156,9 +157,9 @@ namespace CommonTask.future
             }
             else
             {
-                string errorIsNotNull = SingleWeb.Ins.WV.EvalScript(@"document.querySelector('#main').innerText.indexOf('商品已下架') > 0")?.ToString()?.ToLower();
-                // Rank 0 only when the script reports the delisted marker in the #main text; any
-                // other result, including null, gives 1.
+                string errorIsNotNull = SingleWeb.Ins.WV.EvalScript(@"document.querySelector('#main').innerText.indexOf('商品已下架') >= 0")?.ToString()?.ToLower();
+                // Rank 0 only when the script finds the delisted marker anywhere in the #main text;
+                // any other result, including null, gives 1.
                 model.rank = "true".Equals(errorIsNotNull) ? 0 : 1;
             }
             return new Dictionary<string, string> { { "result", JsonConvert.SerializeObject(model) } };
@@ -176,7 +177,7 @@ namespace CommonTask.future
             JObject jb = JObject.Parse(result);
             // For a short reply, only a redirect to the expired page sets rank 0, and otherwise
             // rank stays as received. A longer reply is judged by the hint banner in
-            // apiStack[0].value.
+            // apiStack[0].value; without that value the item is not checkable (-1).
             if (result.Length < 500)
             {
                 string jumpUrl = jb["data"]?["trade"]?["redirectUrl"]?.ToString() ?? string.Empty;
@@ -186,6 +187,11 @@ namespace CommonTask.future
                     model.rank = 0;
                 }
 
+            }
+            else if (jb["data"]?["apiStack"]?[0]?["value"] == null)
+            {
+                model.rank = -1;
+                model.success = false;
             }
             else
             {

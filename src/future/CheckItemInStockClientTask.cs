@@ -193,7 +193,12 @@ namespace CommonTask.future
 
             }
             // apiStack[0].value holds a JSON string that has to be parsed a second time; a hint
-            // banner containing the delisted marker yields InStock, anything else OnSale.
+            // banner containing the delisted marker yields InStock, anything else OnSale. A reply
+            // without it, such as an error or login reply, is a Fail.
+            if (jb["data"]?["apiStack"]?[0]?["value"] == null)
+            {
+                return ItemOriginStatus.Fail;
+            }
             var itemMall = JObject.Parse(jb["data"]["apiStack"]?[0]?["value"]?.ToString());
             if (itemMall["trade"]?["hintBanner"]?.ToString()?.Contains("已下架") == true)
             {

@@ -180,7 +180,7 @@ namespace CommonTask.future
         private string SearchPage(string keyword)
         {
             var url =
-                $"https://s.taobao.com/search?q={keyword}&source=tbsy&style=grid&tab=all";
+                $"https://s.taobao.com/search?q={HttpUtility.UrlEncode(keyword)}&source=tbsy&style=grid&tab=all";
 
             // The resource handler is registered only for this load and always removed in finally,
             // so later loads are not filtered by this task.
@@ -220,9 +220,9 @@ namespace CommonTask.future
 
         private string GetVid(string name)
         {
-            // The brand name is sent unencoded; the server's "msg" field is taken as the brand's
+            // The brand name is sent URL-encoded; the server's "msg" field is taken as the brand's
             // ppath value, empty when not found.
-            var jsonStr = WebUtils.HttpGetText($"{Domain}clientspider/getBrandVidByName?name={name}", null, 15 * 1000, "");
+            var jsonStr = WebUtils.HttpGetText($"{Domain}clientspider/getBrandVidByName?name={HttpUtility.UrlEncode(name)}", null, 15 * 1000, "");
             if (!string.IsNullOrEmpty(jsonStr))
             {
                 var jsonObject = JObject.Parse(jsonStr);

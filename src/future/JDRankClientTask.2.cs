@@ -74,9 +74,8 @@ namespace CommonTask.future
                     return;
                 for (var index = 0; index < goods.Count; index++)
                 {
-                    // Every list item must carry a data-sku attribute, otherwise this throws and
-                    // Excute reports failure.
-                    var sku = goods[index].Attributes["data-sku"].Value;
+                    // A list item without a data-sku attribute, such as a promotion, is passed over.
+                    var sku = goods[index].Attributes["data-sku"]?.Value;
                     if (goodId.Equals(sku))
                     {
                         // The rank is 1-based across pages: index 4 on page 2 gives rank 35.
@@ -90,11 +89,10 @@ namespace CommonTask.future
                                                  imgNode.SelectSingleNode("img")?.Attributes["src"]?.Value;
                         }
 
-                        // The XPath starts with //, so it searches the whole document and returns
-                        // the first price on the page, not necessarily this item's.
+                        // The XPath starts with .//, so it reads this item's own price.
                         model.price = goods[index]
-                            .SelectSingleNode("//div[@class='p-price']/strong/i")
-                            .InnerText;
+                            .SelectSingleNode(".//div[@class='p-price']/strong/i")
+                            ?.InnerText;
                         return;
                     }
                 }

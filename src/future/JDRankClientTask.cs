@@ -70,7 +70,7 @@ namespace CommonTask.future
                 for (int j = 0; j < res.Count; j++)
                 {
                     var c = res[j];
-                    var sku = c.Attributes["data-sku"].Value;
+                    var sku = c.Attributes["data-sku"]?.Value;
                     if (goodId.Equals(sku))
                     {
                         model.rank = (i - 1) * 30 + j + 1;
@@ -81,7 +81,7 @@ namespace CommonTask.future
                             model.title = title;
                             model.hd_thumb_url = h.SelectSingleNode("img")?.Attributes["source-data-lazy-img"]?.Value ?? h.SelectSingleNode("img")?.Attributes["src"]?.Value;
                         }
-                        model.price = c.SelectSingleNode(".//div[@class='p-price']/strong/i").InnerText;
+                        model.price = c.SelectSingleNode(".//div[@class='p-price']/strong/i")?.InnerText;
                         return;
                     }
                 }

@@ -38,10 +38,10 @@ namespace CommonTask.future
         private JObject imgUrlMap;
 
         /// <summary>
-        /// The pattern is greedy, so on a one-line response the capture runs to the last quote that
-        /// follows, not just to the end of the picture_url value.
+        /// The pattern is lazy, so on a one-line response the capture ends with the picture_url
+        /// value, not at the last quote that follows.
         /// </summary>
-        private Regex reg = new Regex("\"picture_url\":\"(.*)\"");
+        private Regex reg = new Regex("\"picture_url\":\"(.*?)\"");
 
         public JDZClientTask(string domain)
         {
@@ -89,7 +89,7 @@ namespace CommonTask.future
             // through this lock.
             object lockObj = new object();
             var end = 0;
-            var pict_reg = new Regex("\"picture_url\":\"(.*)\"");
+            var pict_reg = new Regex("\"picture_url\":\"(.*?)\"");
             foreach (var item in picUrls)
                 ThreadPool.QueueUserWorkItem(img =>
                 {
@@ -101,6 +101,8 @@ namespace CommonTask.future
                         var imgGet = WebUtils.HttpGetImage(img.ToString());
                         var imgCopy = PictureUtils.copyImage(imgGet);
                         var base64 = PictureUtils.Image2Base64(imgCopy);
+                        imgCopy.Dispose();
+                        imgGet.Dispose();
                         var uploadResult = UploadJdPic(task.token, base64, "");
                         // An empty or unmatched upload response leaves the image out of the map,
                         // but finally still counts it as done.
@@ -224,8 +226,9 @@ namespace CommonTask.future
             }
             finally
             {
-                // Only the copy is disposed here, not the downloaded source image.
+                // The copy and the downloaded source image are both disposed here.
                 copyImage?.Dispose();
+                image.Dispose();
             }
         }
 

@@ -28,7 +28,7 @@ namespace CommonTask.future
     /// </summary>
     internal class JDZClientTask : BaseTask, IExcute<BaseData>, IPunish
     {
-        private readonly Regex reg = new Regex("\"picture_url\":\"(.*)\"");
+        private readonly Regex reg = new Regex("\"picture_url\":\"(.*?)\"");
 
         public JDZClientTask(string domain)
         {
@@ -188,7 +188,7 @@ namespace CommonTask.future
             // same time.
             object lockObj = new object();
             int end = 0;
-            Regex pict_reg = new Regex("\"picture_url\":\"(.*)\"");
+            Regex pict_reg = new Regex("\"picture_url\":\"(.*?)\"");
 
             foreach (string img_url in needUploads)
             {
@@ -200,7 +200,10 @@ namespace CommonTask.future
                     try
                     {
                         Image src_img = WebUtils.HttpGetImage(img.ToString());
-                        string img_base64 = PictureUtils.Image2Base64(PictureUtils.copyImage(src_img));
+                        Image copy_img = PictureUtils.copyImage(src_img);
+                        string img_base64 = PictureUtils.Image2Base64(copy_img);
+                        copy_img.Dispose();
+                        src_img.Dispose();
                         string upload_result = UploadJdPic(task.token, img_base64);
                         // Early returns inside try still run finally, so end counts every image
                         // whether or not it succeeded.
@@ -299,8 +302,8 @@ namespace CommonTask.future
         /// <summary>
         /// Uploads one image one at a time, without threads. An address already mapped to a
         /// non-empty value is skipped, so an image appearing in several galleries is uploaded once.
-        /// A failed download or upload leaves no entry. Only the copy is disposed here, not the
-        /// downloaded original.
+        /// A failed download or upload leaves no entry. The copy and the downloaded original are
+        /// both disposed.
         /// </summary>
         private void Tb2jd(string url, string token)
         {
@@ -340,6 +343,7 @@ namespace CommonTask.future
             finally
             {
                 piccopy_new?.Dispose();
+                image.Dispose();
             }
 
         }

@@ -101,7 +101,7 @@ async Task Answer(Stream stream, string method, Uri uri, byte[] body)
             File.WriteAllBytes(Path.Combine(folder, "uploads", name), image);
             Console.WriteLine($"POST {url} -> uploads/{name}");
             await Send(stream, "200 OK", "application/json", Encoding.UTF8.GetBytes(
-                "{\"jingdong_imgzone_picture_upload_response\":{\"code\":\"0\",\"picture_url\":\"http://uploads/" + name + "\"}}"));
+                "{\"jingdong_imgzone_picture_upload_response\":{\"picture_url\":\"http://uploads/" + name + "\",\"code\":\"0\"}}"));
             return;
         }
     }

@@ -48,13 +48,14 @@ namespace CommonTask.Tests
         public void InStockCheckReadsAlibabaPddAndVvicPages()
         {
             standIn.Put("task.example/ClientSpider/getPddSkuRankTask/type=32.json", "{\"isOk\":true,\"res\":[" +
-                "{\"subTaskId\":\"1\",\"type\":32,\"goodId\":\"51\"},{\"subTaskId\":\"2\",\"type\":32,\"goodId\":\"52\"},{\"subTaskId\":\"3\",\"type\":32,\"goodId\":\"53\"}," +
+                "{\"subTaskId\":\"1\",\"type\":32,\"goodId\":\"51\"},{\"subTaskId\":\"2\",\"type\":32,\"goodId\":\"52\"},{\"subTaskId\":\"3\",\"type\":32,\"goodId\":\"53\"},{\"subTaskId\":\"8\",\"type\":32,\"goodId\":\"54\"}," +
                 "{\"subTaskId\":\"4\",\"type\":64,\"goodId\":\"641\",\"rank\":7},{\"subTaskId\":\"5\",\"type\":64,\"goodId\":\"642\"}," +
                 "{\"subTaskId\":\"6\",\"type\":256,\"goodId\":\"https://www.vvic.com/shop/1\"},{\"subTaskId\":\"7\",\"type\":256,\"goodId\":\"https://www.vvic.com/item/257.html\"}]}");
             standIn.Put("detail.1688.com/offer/51.html.redirect", "https://page.1688.com/shtml/static/wrongpage.html");
             standIn.Put("page.1688.com/shtml/static/wrongpage.html", "<html>wrong page</html>");
             standIn.Put("detail.1688.com/offer/52.html", "<html><div class=\"mod-detail-offline\"><div class=\"mod-detail-offline-title\">该商品已下架</div></div></html>");
             standIn.Put("detail.1688.com/offer/53.html", "<html><script>var iDetailData = {sku: {canBookCount: 5, skuMap: {\"红\": {canBookCount: 5}}}};</script></html>");
+            standIn.Put("detail.1688.com/offer/54.html", "<html><div class=\"mod-detail-offline\"><div class=\"mod-detail-offline-title\">该商品暂不可售</div></div></html>");
             standIn.Put("mobile.yangkeduo.com/goods.html/641.redirect", "http://mobile.yangkeduo.com/login.html?from=goods");
             standIn.Put("mobile.yangkeduo.com/login.html", "<html>login</html>");
             standIn.Put("mobile.yangkeduo.com/goods.html/642.html", "<html><div id=\"main\">抱歉，商品已下架</div></html>");
@@ -62,8 +63,8 @@ namespace CommonTask.Tests
             standIn.Put("www.vvic.com/item/257.html", "<html><div class=\"error-404\">404</div></html>");
             StandIn.RunOnce(new CheckIsInStockClientTask(StandIn.Root));
             var results = standIn.Posted("http://tasks.local/ClientSpider/finishPddSkuRankTask").Select(p => JObject.Parse(p["result"])).ToList();
-            Assert.Equal(new[] { 0, 0, 1, 7, 0, -1, 0 }, results.Select(r => (int)r["rank"]));
-            Assert.Equal(new[] { true, true, true, false, true, false, true }, results.Select(r => (bool)r["success"]));
+            Assert.Equal(new[] { 0, 0, 1, 1, 7, 0, -1, 0 }, results.Select(r => (int)r["rank"]));
+            Assert.Equal(new[] { true, true, true, true, false, true, false, true }, results.Select(r => (bool)r["success"]));
         }
 
         private string Monitor(string platform, string url)

@@ -100,14 +100,16 @@ namespace CommonTask.Tests
             standIn.Put("task.example/ClientSpider/getPddSkuRankTask/type=32.json",
                 "{\"isOk\":true,\"res\":[{\"subTaskId\":\"1\",\"type\":128,\"goodId\":\"600000000001\",\"rank\":7}," +
                 "{\"subTaskId\":\"2\",\"type\":128,\"goodId\":\"https://item.taobao.com/item.htm?id=600000000002\"}," +
+                "{\"subTaskId\":\"4\",\"type\":128,\"goodId\":\"600000000006\"}," +
                 "{\"subTaskId\":\"3\",\"type\":999,\"goodId\":\"1\"}]}");
             standIn.Put(H5Detail + "600000000001.txt", H5("{\"trade\":{\"redirectUrl\":\"https://h5.m.taobao.com/detailplugin/expired.html\"}}", false));
             standIn.Put(H5Detail + "600000000002.txt", H5("{" + ApiStack("{\"trade\":{\"hintBanner\":{\"text\":\"\"}}}") + "}"));
+            standIn.Put(H5Detail + "600000000006.txt", H5("{\"trade\":{}}"));
             StandIn.RunOnce(new CheckIsInStockClientTask(StandIn.Root));
             var results = standIn.Posted("http://tasks.local/ClientSpider/finishPddSkuRankTask").Select(p => JObject.Parse(p["result"])).ToList();
-            Assert.Equal(new[] { 0, 1, 0 }, results.Select(r => (int)r["rank"]));
-            Assert.Equal(new[] { true, true, false }, results.Select(r => (bool)r["success"]));
-            Assert.Equal("未知的类型", (string)results[2]["msg"]);
+            Assert.Equal(new[] { 0, 1, -1, 0 }, results.Select(r => (int)r["rank"]));
+            Assert.Equal(new[] { true, true, false, false }, results.Select(r => (bool)r["success"]));
+            Assert.Equal("未知的类型", (string)results[3]["msg"]);
         }
 
         private NameValueCollection Monitor(string platform, string url)
@@ -151,6 +153,8 @@ namespace CommonTask.Tests
             Assert.Equal("INSTOCK", Monitor("TB", "https://item.taobao.com/item.htm?id=600000000003")["originStatus"]);
             Assert.Equal("NON_EXISTENT", Monitor("Tmall", "https://detail.tmall.com/item.htm?id=600000000004")["originStatus"]);
             Assert.Equal("ONSALE", Monitor("Tmall", "600000000005")["originStatus"]);
+            standIn.Put(H5Detail + "600000000006.txt", H5("{\"trade\":{}}"));
+            Assert.Equal("false", Monitor("TB", "600000000006")["success"]);
             var unknown = Monitor("tb", "600000000005");
             Assert.Equal("false", unknown["success"]);
             Assert.Equal("tb", unknown["platform"]);
@@ -169,7 +173,7 @@ namespace CommonTask.Tests
         {
             standIn.Put("203.0.113.10/ClientSpider/getPddSkuRankTask/type=16.json",
                 "{\"isOk\":true,\"res\":[{\"subTaskId\":\"1\",\"goodId\":\"100042\",\"keyword\":\"phone\"},{\"subTaskId\":\"2\",\"goodId\":\"100043\",\"keyword\":\"case\"}]}");
-            standIn.Put("search.jd.com/s_new.php/wq=phone&page=1.html", SearchPage(1000, "", -1));
+            standIn.Put("search.jd.com/s_new.php/wq=phone&page=1.html", SearchPage(1000, "", -1).Replace("<ul>", "<ul><li class=\"promo\"></li>"));
             standIn.Put("search.jd.com/s_new.php/wq=phone&page=2.html", SearchPage(2000, "100042", 4));
             standIn.Put("search.jd.com/s_new.php/wq=case&page=1.html", SearchPage(3000, "", -1));
             StandIn.RunOnce(new JDRankClientTask(StandIn.Root));
