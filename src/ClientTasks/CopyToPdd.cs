@@ -15,8 +15,7 @@ namespace CommonTask.ClientTasks
 {
     /// <summary>
     /// Runs one product-copy job at a time on shared fields (sw, picMaps, _sd, currentTask). Excute
-    /// resets sw's gallery and sku lists but not picMaps or error_msg, so those keep growing across
-    /// jobs on the same instance.
+    /// starts each job with a new sw and an empty picMaps, so nothing of an earlier job is resent.
     /// </summary>
     class CopyToPdd : BaseTaskExcutor<PddCopyData>, ITaskManager
     {
@@ -55,8 +54,10 @@ namespace CommonTask.ClientTasks
 
         public void Excute(PddCopyData tb_task)
         {
+            sw = new SourceWare();
             sw.gally = new List<Gallery>();
             sw.skuImage = new List<SkuImage>();
+            picMaps.Clear();
             currentTask = tb_task;
             // Origin types not listed here do nothing and report no result to the server.
             switch (currentTask.originType)
@@ -143,7 +144,7 @@ namespace CommonTask.ClientTasks
         {
             string url = string.Format(alibaba_html, currentTask.url), html_text = "";
             Match match = null;
-            html_text = WebUtils.HttpGetText(url, System.Text.Encoding.GetEncoding("gbk"));
+            html_text = WebUtils.HttpGetText(url, System.Text.Encoding.GetEncoding("gbk")) ?? "";
             // The mobile page embeds its data as a script assignment. When the pattern is not
             // found, the whole HTML is passed to the analyzer instead.
             match = Regex.Match(html_text, "window\\.wingxViewData\\[0\\]=({[^<]*)</script>");
@@ -319,9 +320,8 @@ namespace CommonTask.ClientTasks
                     {
                         Gallery gallery = new Gallery(uploadPicture(img), img.Width, img.Height, "1");
                         img?.Dispose();
-                        // uploadPicture returns "" on failure and never null, so an empty-URL
-                        // gallery can still be added here.
-                        if (gallery == null)
+                        // uploadPicture returns "" on failure, which fails the task.
+                        if (string.IsNullOrEmpty(gallery.url))
                         {
                             sw.SUCCESS = false;
                             return;
@@ -367,7 +367,7 @@ namespace CommonTask.ClientTasks
                     {
                         Gallery gallery = new Gallery(uploadPicture(img), img.Width, img.Height, "2");
                         img?.Dispose();
-                        if (gallery == null)
+                        if (string.IsNullOrEmpty(gallery.url))
                         {
 
                             continue;
@@ -432,8 +432,8 @@ namespace CommonTask.ClientTasks
         /// <summary>
         /// type 0 pads to width×height with a white border, type 2 derives the size from the
         /// source, and other types resize directly. Quality drops in steps of 10 from 100 down to
-        /// no lower than 40, until the encoded original fits 100352 bytes (98 KiB). When none fits,
-        /// the loop ends at 30.
+        /// no lower than 40, until the encoded resized image fits 100352 bytes (98 KiB). When none
+        /// fits, the loop ends at 30.
         /// </summary>
         private Image getSourcePicture(string url, int width = 0, int height = 0, int type = 0)
         {
@@ -479,17 +479,6 @@ namespace CommonTask.ClientTasks
                     }
                 }
             }
-            int quality = 100;
-            for (; quality >= 40; quality = quality - 10)
-            {
-                // The size check uses the original image, not the resized one, so the chosen
-                // quality may be lower than the resized output needs.
-                if (PictureUtils.CompressionImage(img, quality).Length <= 100352)
-                {
-                    break;
-                }
-            }
-
             Image resized;
             if (type == 0)
             {
@@ -499,6 +488,16 @@ namespace CommonTask.ClientTasks
             {
                 resized = PictureUtils.resizeImage(img, width, height);
             }
+            int quality = 100;
+            for (; quality >= 40; quality = quality - 10)
+            {
+                // The size check uses the resized image, which is the one compressed below.
+                if (PictureUtils.CompressionImage(resized, quality).Length <= 100352)
+                {
+                    break;
+                }
+            }
+
             img = pUtil.GetCompressionImage(resized, quality);
             return img;
         }
@@ -637,8 +636,9 @@ namespace CommonTask.ClientTasks
                 FinishTask(param);
                 Console.WriteLine("任务完成:" + currentTask.subTaskId + ", " + sw.error_msg);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine("任务上报失败:" + currentTask.subTaskId + ", " + ex);
             }
         }
 
@@ -665,8 +665,9 @@ namespace CommonTask.ClientTasks
                 FinishTask(param);
                 Console.WriteLine("任务失败:" + currentTask.subTaskId + ", " + sw.error_msg);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine("任务上报失败:" + currentTask.subTaskId + ", " + ex);
             }
         }
         public void ExcuteTask()

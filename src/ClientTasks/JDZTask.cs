@@ -19,12 +19,14 @@ namespace CommonTask.ClientTasks
     {
         protected WebUtils webUtils;
         private string h5api_tb;
+        private string jdAppSecret;
         public JDZTask()
         {
             var localConfig = TopUtils.GetLocalConfig()?["jdz"]?.ToString();
             if (string.IsNullOrEmpty(localConfig)) {
                 localConfig = "http://jdz-service.example/";
             }
+            jdAppSecret = TopUtils.GetLocalConfig()?["jdAppSecret"]?.ToString() ?? "YOUR_JD_APP_SECRET";
             GetTaskApi = localConfig + "clientSpider/getSubTask?version=1.2.1.0";
             FinishTaskApi = localConfig + "clientSpider/finishSubTask";
             webUtils = new WebUtils();
@@ -48,7 +50,7 @@ namespace CommonTask.ClientTasks
                 return;
             }
             var imgUrlMap = new JObject();
-            var regx = new Regex("\"picture_url\":\"(.*)\"");
+            var regx = new Regex("\"picture_url\":\"(.*?)\"");
             Action<string> itemPic = (url) =>
             {
                 if (!string.IsNullOrEmpty(imgUrlMap?[url]?.ToString()))
@@ -128,7 +130,7 @@ namespace CommonTask.ClientTasks
                         }
                         Thread.Sleep(10 * 1000 + i * 15 * 1000);//异常休息
                     }
-                    if (string.IsNullOrEmpty(h5Data) || (!h5Data.StartsWith("mtopjsonp1") && h5Data.Contains("被挤爆啦")))
+                    if (string.IsNullOrEmpty(h5Data) || (!h5Data.StartsWith("mtopjsonp1") || h5Data.Contains("被挤爆啦")))
                     {
                         Thread.Sleep(10000);
                         return;
@@ -167,7 +169,7 @@ namespace CommonTask.ClientTasks
                   + "\",\"picture_cate_id\":\""
                           + "" + "\",\"picture_name\":\"" + picName + "\"}";
                 textParams.Add("360buy_param_json", jdParam);
-                var sign = TopUtils.SignTopRequest(textParams, "YOUR_JD_APP_SECRET", "MD5");
+                var sign = TopUtils.SignTopRequest(textParams, jdAppSecret, "MD5");
                 textParams["sign"] = sign;
                 var result = webUtils.DoPost(serverUrl, textParams);
                 return result;
@@ -224,11 +226,15 @@ namespace CommonTask.ClientTasks
                             sema_upload.WaitOne();
                             try
                             {
-                                var imgBase64 = PictureUtils.Image2Base64(PictureUtils.copyImage(WebUtils.HttpGetImage(img.ToString())));
+                                var srcImg = WebUtils.HttpGetImage(img.ToString());
+                                var copyImg = PictureUtils.copyImage(srcImg);
+                                var imgBase64 = PictureUtils.Image2Base64(copyImg);
+                                copyImg?.Dispose();
+                                srcImg?.Dispose();
                                 var xxx = uploadJdPic(task.token, imgBase64);
                                 if (!string.IsNullOrEmpty(xxx))
                                 {
-                                    var regx = new Regex("\"picture_url\":\"(.*)\"");
+                                    var regx = new Regex("\"picture_url\":\"(.*?)\"");
                                     var m = regx.Match(xxx);
                                     if (m.Success)
                                     {

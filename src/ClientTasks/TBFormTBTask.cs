@@ -85,7 +85,7 @@ namespace CommonTask.ClientTasks
                         }
                         Thread.Sleep(10 * 1000 + i * 15 * 1000);//异常休息
                     }
-                    if (string.IsNullOrEmpty(h5Data) || (!h5Data.StartsWith("mtopjsonp1") && h5Data.Contains("被挤爆啦")))
+                    if (string.IsNullOrEmpty(h5Data) || (!h5Data.StartsWith("mtopjsonp1") || h5Data.Contains("被挤爆啦")))
                     {
                         Thread.Sleep(10000);
                         return;
@@ -98,7 +98,7 @@ namespace CommonTask.ClientTasks
                     var param = new Dictionary<string, string>();
                     param["subId"] = HttpUtility.UrlEncode(task.subTaskId, Encoding.UTF8);
                     param["publisher"] = "";
-                    param["taskId"] = task.subTaskId;
+                    param["taskId"] = task.taskId;
                     param["numIid"] = task.url;
                     param["wapData"] = h5Data;
                     param["descData"] = sd.OtherMassage;
@@ -110,8 +110,10 @@ namespace CommonTask.ClientTasks
                     webUtils.DoPost(host + "clientSpider/finishSubTask", param);
 
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Console.WriteLine("任务{0}失败", task.subTaskId);
+                    Console.WriteLine(ex);
                 }
 
             }
@@ -130,7 +132,7 @@ namespace CommonTask.ClientTasks
                 {
                     if (type == "4")
                     {//详情无线端图片时
-                        if (img.Width < 480 || img.Width > 1242 || img.Width > 1920)
+                        if (img.Width < 480 || img.Width > 1242 || img.Height > 1920)
                         {
                             Console.WriteLine("图片超标");
                         }
@@ -180,7 +182,7 @@ namespace CommonTask.ClientTasks
                     }
                     if (type == "4")
                     {//详情无线端图片时
-                        Image image = Image.FromFile(filepath + ".jpg");
+                        using (Image image = Image.FromFile(filepath + ".jpg"))
                         if (image.Width < 480 || image.Width > 1242 || image.Height > 1920)
                         {//行内详情图片有宽度要求
                             Console.WriteLine("删除");
@@ -191,8 +193,8 @@ namespace CommonTask.ClientTasks
                     {//没有目录ID生成目录ID
                         flag = false;
                         task.CategoryId = checkExistPath(defaultName, task.token).ToString();
-                        if (string.IsNullOrEmpty(task.CategoryId))
-                        {
+                        if (string.IsNullOrEmpty(task.CategoryId) || task.CategoryId == "0")
+                        {//0 表示没有目录
                             task.CategoryId = createPath(defaultName, task.token).ToString();
                         }
                     }
@@ -212,6 +214,7 @@ namespace CommonTask.ClientTasks
                         if ("isv.pictureServiceClient-service-error:CATEGORY_NOTEXIST".Equals(t.ErrorCode) && flag)
                         {//当图片上传错误时，isv.pictureServiceClient-service-error:CATEGORY_NOTEXIST 重新创建目录上传
                             task.CategoryId = "";
+                            img = WebUtils.HttpGetImage(pic);//上一轮已释放原图
                             continue;
                         }
                         if ("Image Error".Equals(t.ErrorCode))
@@ -414,7 +417,7 @@ namespace CommonTask.ClientTasks
             {
                 Top.Api.DefaultTopClient client = new Top.Api.DefaultTopClient(apiurl, "YOUR_TOP_APP_KEY", "YOUR_TOP_APP_SECRET", "json");
                 Top.Api.Request.PictureCategoryAddRequest req2 = new Top.Api.Request.PictureCategoryAddRequest();
-                req2.PictureCategoryName = "abcdefg";
+                req2.PictureCategoryName = name;
                 req2.ParentId = 0L;
                 Top.Api.Response.PictureCategoryAddResponse rsp2 = client.Execute(req2, sessionKey);
                 Console.WriteLine(rsp2.Body);
