@@ -14,8 +14,7 @@ namespace PullMainPic {
 
         public void Display(PluginParam param) {
             pluginParam = param;
-            var tk = new Norvilia.StartPlugin(param);
-            tk.Start();
+            new Norvilia.StartPlugin(param).Start();
 
         }
 

@@ -23,13 +23,9 @@ namespace CommonTask.future
 
         public string Fetch()
         {
-            var tmp = Current as BaseTask;
-            if (tmp != null)
-            {
-                // A BaseTask is told not to fetch again for two minutes before the request goes
-                // out.
-                tmp.SetNextFetchTime(DateTime.Now.AddMinutes(2));
-            }
+            // A BaseTask is told not to fetch again for two minutes before the request goes
+            // out.
+            (Current as BaseTask)?.SetNextFetchTime(DateTime.Now.AddMinutes(2));
             return WebUtils.HttpGetText(Current.GetFetchUrl());
         }
 
@@ -65,10 +61,9 @@ namespace CommonTask.future
         /// <returns></returns>
         public bool Parse(string data)
         {
-            object o = Current.GetType().GetMethod("Parse")?.Invoke(Current, new object[] { data });
             // A reply that is not a TaskPanel, including null, leaves Meta null and Parse returns
             // false; Excute reads Meta directly, so it must only follow a true Parse.
-            Meta = o == null ? null : o as TaskPanel;
+            Meta = Current.GetType().GetMethod("Parse")?.Invoke(Current, new object[] { data }) as TaskPanel;
             return Meta?.Check() ?? false;
         }
 
@@ -91,8 +86,7 @@ namespace CommonTask.future
                 var result = Current.GetType().GetMethod("Execute")?.Invoke(Current, new object[] { meta });
                 if (result != null)
                 {
-                    var r = result as IDictionary<string, string>;
-                    Finish(r);
+                    Finish(result as IDictionary<string, string>);
                 }
                 else
                 {

@@ -69,8 +69,7 @@ namespace CommonTask.future
             {
                 var json = JObject.Parse(data);
                 var isOk = json?["isOk"]?.ToObject(typeof(Object));
-                var flag = true.Equals(isOk);
-                if (!flag)
+                if (!true.Equals(isOk))
                 {
                     return null;
                 }

@@ -77,8 +77,7 @@ namespace CommonTask.future
                         var h = c.SelectSingleNode("div/div[1]/a");
                         if (h != null)
                         {
-                            var title = h.Attributes["title"]?.Value;
-                            model.title = title;
+                            model.title = h.Attributes["title"]?.Value;
                             model.hd_thumb_url = h.SelectSingleNode("img")?.Attributes["source-data-lazy-img"]?.Value ?? h.SelectSingleNode("img")?.Attributes["src"]?.Value;
                         }
                         model.price = c.SelectSingleNode(".//div[@class='p-price']/strong/i")?.InnerText;
