@@ -74,7 +74,7 @@ namespace CommonTask.future
                 Console.WriteLine("任务{0}正在执行...", task.subTaskId);
                 if (!StringUtil.IsDigits(task.url))
                 {
-                    task.url = System.Text.RegularExpressions.Regex.Match(task.url, @"offer/(\d+).*?").Groups[1].Value;
+                    task.url = Regex.Match(task.url, @"offer/(\d+).*?").Groups[1].Value;
                 }
                 dic["numIid"] = task.url;
                 string url = "https://detail.1688.com/offer/" + task.url + ".html";
@@ -100,7 +100,7 @@ namespace CommonTask.future
                 // forced to false and the plugin is punished with 595.
                 if (SingleWeb.Ins.WV.Url.StartsWith("https://login.") || html.Length < 5000 || SingleWeb.Ins.WV.Title == "验证码拦截")
                 {
-                    SingleWeb.Ins.EvalLoadWithFilter("https://detail.1688.com/offer/" + task.url + ".html", SetMatch);
+                    SingleWeb.Ins.EvalLoadWithFilter(url, SetMatch);
                     Thread.Sleep(2000);
                     if (SingleWeb.Ins.WV.Url.StartsWith("https://login."))
                     {
@@ -279,13 +279,11 @@ namespace CommonTask.future
 
                 // The JSON is built by concatenation, so the base64 data and picName go in exactly
                 // as given. picName defaults to empty.
-                String ss = "{\"image_data\":\"" + @base64Pic + "\",\"picture_cate_id\":\"\",\"picture_name\":\"" + picName + "\"}";
-                dictionary["360buy_param_json"] = ss;
+                dictionary["360buy_param_json"] = "{\"image_data\":\"" + base64Pic + "\",\"picture_cate_id\":\"\",\"picture_name\":\"" + picName + "\"}";
 
                 // The signature covers every parameter added so far, so sign has to be added after
                 // all the others.
-                string sign3 = TopUtils.SignTopRequest(dictionary, "YOUR_APP_SECRET", "md5");
-                dictionary["sign"] = sign3;
+                dictionary["sign"] = TopUtils.SignTopRequest(dictionary, "YOUR_APP_SECRET", "md5");
                 return WebUtils.HttpJdUpload(url, dictionary);
             }
             catch
@@ -364,7 +362,6 @@ namespace CommonTask.future
             {
                 this.imgUrlMap.RemoveAll();
             }
-            string url;
             if ((sd.TopGallery?.Count ?? 0) > 0)
             {
                 foreach (Gallery g in sd.TopGallery)
@@ -387,7 +384,7 @@ namespace CommonTask.future
                     Tb2jd(item.original_url, task.token);
                 }
             }
-            url = imgUrlMap.ToString();
+            string picJson = imgUrlMap.ToString();
             // numIid is URL-encoded on this path, unlike the other paths.
             Dictionary<string, string> dic = new Dictionary<string, string>()
             {
@@ -397,7 +394,7 @@ namespace CommonTask.future
                 {"wapData",HttpUtility.UrlEncode(h5Data, System.Text.Encoding.UTF8) },
                 {"descData",HttpUtility.UrlEncode(sd.OtherMassage, System.Text.Encoding.UTF8) },
                 {"wirelessData",HttpUtility.UrlEncode(sd.WirelessMessage, System.Text.Encoding.UTF8) },
-                {"picMapJson",HttpUtility.UrlEncode(url, System.Text.Encoding.UTF8) }
+                {"picMapJson",HttpUtility.UrlEncode(picJson, System.Text.Encoding.UTF8) }
             };
 
             Console.WriteLine("subId" + task.subTaskId);
