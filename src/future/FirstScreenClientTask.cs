@@ -76,10 +76,7 @@ namespace CommonTask.future
                     {priceText, priceText};
                 // A price range such as "10.00-20.00" becomes start and end bounds; a single price
                 // is used for both bounds.
-                if (!priceText.Contains("-"))
-                {
-                }
-                else
+                if (priceText.Contains("-"))
                 {
                     prices = priceText.Split('-');
                 }
