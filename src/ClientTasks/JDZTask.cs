@@ -59,10 +59,10 @@ namespace CommonTask.ClientTasks
                 }
                 var img = PictureUtils.copyImage(WebUtils.HttpGetImage(url));
                 var imgBase64 = PictureUtils.Image2Base64(img);
-                var xxx = uploadJdPic(task.token, imgBase64);
-                if (!string.IsNullOrEmpty(xxx))
+                var uploadResult = uploadJdPic(task.token, imgBase64);
+                if (!string.IsNullOrEmpty(uploadResult))
                 {
-                    var m = regx.Match(xxx);
+                    var m = regx.Match(uploadResult);
                     if (m.Success)
                     {
                         var newurl = m.Groups[1].Value;
@@ -231,11 +231,11 @@ namespace CommonTask.ClientTasks
                                 var imgBase64 = PictureUtils.Image2Base64(copyImg);
                                 copyImg?.Dispose();
                                 srcImg?.Dispose();
-                                var xxx = uploadJdPic(task.token, imgBase64);
-                                if (!string.IsNullOrEmpty(xxx))
+                                var uploadResult = uploadJdPic(task.token, imgBase64);
+                                if (!string.IsNullOrEmpty(uploadResult))
                                 {
                                     var regx = new Regex("\"picture_url\":\"(.*?)\"");
-                                    var m = regx.Match(xxx);
+                                    var m = regx.Match(uploadResult);
                                     if (m.Success)
                                     {
                                         var newurl = m.Groups[1].Value;
