@@ -188,7 +188,6 @@ namespace CommonTask.future
             // same time.
             object lockObj = new object();
             int end = 0;
-            Regex pict_reg = new Regex("\"picture_url\":\"(.*?)\"");
 
             foreach (string img_url in needUploads)
             {
@@ -210,7 +209,7 @@ namespace CommonTask.future
                         if (string.IsNullOrEmpty(upload_result))
                             return;
 
-                        Match reg_mat = pict_reg.Match(upload_result);
+                        Match reg_mat = reg.Match(upload_result);
                         if (!reg_mat.Success)
                             return;
 
