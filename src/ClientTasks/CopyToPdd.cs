@@ -601,9 +601,7 @@ namespace CommonTask.ClientTasks
         /// <returns></returns>
         private string uploadPicture(Image img)
         {
-            string url = PictureUtils.Image2Base64(img);
-
-            return uploadPicture(url);
+            return uploadPicture(PictureUtils.Image2Base64(img));
         }
 
         private void finishTask()
