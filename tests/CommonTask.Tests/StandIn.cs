@@ -45,16 +45,31 @@ namespace CommonTask.Tests
             });
             server.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
             server.BeginOutputReadLine();
-            while (!Log.Contains("stand-in server on"))
+            while (!Output.Contains("stand-in server on"))
             {
                 Thread.Sleep(100);
             }
             WebRequest.DefaultWebProxy = new WebProxy($"http://127.0.0.1:{port}");
         }
 
-        public string Log
+        private string Output
         {
             get { lock (log) return log.ToString(); }
+        }
+
+        /// <summary>
+        /// The server's output so far. It comes in a little after each answer, so this first asks the
+        /// server for a mark of its own and waits until the mark is in.
+        /// </summary>
+        public string Log
+        {
+            get
+            {
+                string mark = "http://log.mark/" + Guid.NewGuid().ToString("N");
+                try { new WebClient().DownloadString(mark); } catch (WebException) { }
+                for (int i = 0; i < 500 && !Output.Contains(mark); i++) Thread.Sleep(10);
+                return Output;
+            }
         }
 
         /// <summary>Writes a file the server answers with: path is host/path under the folder.</summary>
